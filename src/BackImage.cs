@@ -112,8 +112,6 @@ namespace BackImage
 			InitializeComponent();
 			this.ShowInTaskbar = false;
 			Menu_About.Text = "BackImage v1.0 By Chen Mo";
-			// The rotation thread sets ImageBox.Image directly, so cross-thread checks are
-			// switched off to keep that from throwing.
 			Control.CheckForIllegalCrossThreadCalls = false;
 		}
 
@@ -178,7 +176,8 @@ namespace BackImage
 						continue;
 					}
 					FileStream fStream = new FileStream(this.ImgList[this.random.Next(0, this.ImgList.Length)], FileMode.Open, FileAccess.Read);
-					this.ImageBox.Image = Image.FromStream(fStream);
+					// Set on the form's own thread, which then repaints at once.
+					this.ImageBox.Invoke(new MethodInvoker(() => this.ImageBox.Image = Image.FromStream(fStream)));
 					fStream.Close();
 					fStream.Dispose();
 				}catch { }
