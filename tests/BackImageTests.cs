@@ -81,24 +81,18 @@ namespace BackImage.Tests
 		}
 
 		// Shows the form as Application.Run does, which raises Load.
-		BackImage Start(params string[] values)
+		void Start(params string[] values)
 		{
 			WriteConfig(values);
 			form = new BackImage();
 			form.Show();
-			return form;
 		}
 
-		// Runs the form's messages for a while, as its message loop would.
-		static void Pump(int milliseconds, Action each = null)
+		// Opens the settings window from the tray menu.
+		Setting OpenSetting()
 		{
-			var watch = Stopwatch.StartNew();
-			while (watch.ElapsedMilliseconds < milliseconds)
-			{
-				Application.DoEvents();
-				each?.Invoke();
-				Thread.Sleep(10);
-			}
+			Field<ToolStripMenuItem>(form, "Menu_Setting").PerformClick();
+			return Field<Setting>(form, "setting");
 		}
 
 		[Fact]
@@ -158,7 +152,12 @@ namespace BackImage.Tests
 			Picture("c.png", 30, ImageFormat.Png);
 			Start(folder, "33", "1", "100", "4", "1");
 			var shown = new HashSet<int>();
-			Pump(3000, () => shown.Add(Field<PictureBox>(form, "ImageBox").Image?.Width ?? 0));
+			// The form's messages run for a while, as its message loop would.
+			for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 3000; Thread.Sleep(10))
+			{
+				Application.DoEvents();
+				shown.Add(Field<PictureBox>(form, "ImageBox").Image?.Width ?? 0);
+			}
 			shown.Remove(0);
 			Assert.Equal(new[] { 10, 20 }, shown.OrderBy(w => w));
 		}
@@ -179,17 +178,18 @@ namespace BackImage.Tests
 			Assert.False(items.First().Enabled);
 
 			var tray = Field<NotifyIcon>(form, "notifyIcon_StatusBar");
-			Call(tray, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Right, 2, 0, 0, 0));
+			var left = new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0);
+			Call(tray, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Right, 2, 5, 5, 0));
 			Assert.Equal(new Point(0, 0), form.Location);
-			Call(tray, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0));
+			Call(tray, "OnMouseDoubleClick", left);
 			Assert.Equal(new Point(0, 10000), form.Location);
-			Call(tray, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0));
+			Call(tray, "OnMouseDoubleClick", left);
 			Assert.Equal(new Point(0, 0), form.Location);
 
-			Call(form, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0));
+			Call(form, "OnMouseDoubleClick", left);
 			Assert.Equal(new Point(0, 10000), form.Location);
 
-			Call(tray, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0));
+			Call(tray, "OnMouseDoubleClick", left);
 			form.Close();
 			Assert.False(form.IsDisposed);
 			Assert.Equal(new Point(0, 10000), form.Location);
@@ -200,8 +200,7 @@ namespace BackImage.Tests
 		{
 			Picture("a.jpg", 10, ImageFormat.Jpeg);
 			Start(folder, "50", "1", "100000", "4", "1");
-			Field<ToolStripMenuItem>(form, "Menu_Setting").PerformClick();
-			var setting = Field<Setting>(form, "setting");
+			var setting = OpenSetting();
 			Assert.Equal(100000, Field<TrackBar>(setting, "TrackBar_Speed").Value);
 			Assert.Equal(50, Field<TrackBar>(setting, "TrackBar_Touming").Value);
 			Assert.True(Field<CheckBox>(setting, "CheckBox_Topmost").Checked);
@@ -228,17 +227,16 @@ namespace BackImage.Tests
 
 			// The same path again: the folder is not scanned anew.
 			Picture("b.jpg", 20, ImageFormat.Jpeg);
-			Field<ToolStripMenuItem>(form, "Menu_Setting").PerformClick();
-			Field<Button>(Field<Setting>(form, "setting"), "Button_OK").PerformClick();
+			Field<Button>(OpenSetting(), "Button_OK").PerformClick();
 			Assert.Single(Field<string[]>(form, "ImgList"));
-			Field<ToolStripMenuItem>(form, "Menu_Setting").PerformClick();
-			Field<TextBox>(Field<Setting>(form, "setting"), "TextBox_Path").Text = folder + "/";
-			Field<Button>(Field<Setting>(form, "setting"), "Button_OK").PerformClick();
+			setting = OpenSetting();
+			Field<TextBox>(setting, "TextBox_Path").Text = folder + "/";
+			Field<Button>(setting, "Button_OK").PerformClick();
 			Assert.Equal(2, Field<string[]>(form, "ImgList").Length);
 
-			Field<ToolStripMenuItem>(form, "Menu_Setting").PerformClick();
-			Field<Button>(Field<Setting>(form, "setting"), "Button_Cancel").PerformClick();
-			Assert.True(Field<Setting>(form, "setting").IsDisposed);
+			setting = OpenSetting();
+			Field<Button>(setting, "Button_Cancel").PerformClick();
+			Assert.True(setting.IsDisposed);
 		}
 	}
 }
