@@ -128,13 +128,14 @@ namespace BackImage
 		private void ShowMe()
 		{
 			isHide = false;
-			this.Location = new Point(0, 0);
+			this.Location = Screen.PrimaryScreen.WorkingArea.Location;
 		}
 
 		//加载时
 		private void BackImage_Load(object sender, EventArgs e)
 		{
-			this.Location = new Point(0, 0);
+			// The working area starts below or beside a taskbar at the top or left edge.
+			this.Location = Screen.PrimaryScreen.WorkingArea.Location;
 			// Seeded from the clock ticks; the cast to int keeps only the low bits of the tick
 			// count.
 			random = new Random((int)DateTime.Now.Ticks);
@@ -148,12 +149,14 @@ namespace BackImage
 		{
 			if (File.Exists(imgpath))
 			{
-				// The image is read through a stream that is closed right away, so the file is not
-				// left locked while it is shown.
+				// The file is copied into memory and closed right away, so it is not left locked
+				// while it is shown. The image keeps the copy, which it reads from as long as it lives.
 				FileStream fStream = new FileStream(path, FileMode.Open, FileAccess.Read);
-				this.ImageBox.Image = Image.FromStream(fStream);
+				MemoryStream mStream = new MemoryStream();
+				fStream.CopyTo(mStream);
 				fStream.Close();
 				fStream.Dispose();
+				this.ImageBox.Image = Image.FromStream(mStream);
 			}
 
 		}
@@ -175,11 +178,15 @@ namespace BackImage
 					{
 						continue;
 					}
+					// Copied into memory and closed before decoding, as in SetImage, so a file that is
+					// no picture is closed too.
 					FileStream fStream = new FileStream(this.ImgList[this.random.Next(0, this.ImgList.Length)], FileMode.Open, FileAccess.Read);
-					// Set on the form's own thread, which then repaints at once.
-					this.ImageBox.Invoke(new MethodInvoker(() => this.ImageBox.Image = Image.FromStream(fStream)));
+					MemoryStream mStream = new MemoryStream();
+					fStream.CopyTo(mStream);
 					fStream.Close();
 					fStream.Dispose();
+					// Set on the form's own thread, which then repaints at once.
+					this.ImageBox.Invoke(new MethodInvoker(() => this.ImageBox.Image = Image.FromStream(mStream)));
 				}catch { }
 			}
 		}

@@ -106,30 +106,34 @@ namespace BackImage
 
 		private string GetFolderPath()
 		{
-			FolderBrowserDialog fbd = new FolderBrowserDialog
+			using (FolderBrowserDialog fbd = new FolderBrowserDialog
 			{
 				Description = "请选择图片目录",
 				SelectedPath = imgpath
-			};
-			if (fbd.ShowDialog() == DialogResult.OK)
+			})
 			{
-				return fbd.SelectedPath;
+				if (fbd.ShowDialog() == DialogResult.OK)
+				{
+					return fbd.SelectedPath;
+				}
 			}
-			// Cancelling the dialog returns an empty string, which clears the path box.
-			return "";
+			// Cancelling the dialog returns what the path box holds, so the box keeps it.
+			return TextBox_Path.Text;
 		}
 
 		private string GetFilePath()
 		{
-			OpenFileDialog dlg = new OpenFileDialog
+			using (OpenFileDialog dlg = new OpenFileDialog
 			{
 				Filter = "Image Files(*.bmp;*.jpg;*.png)|*.bmp;*.jpg;*.png|All files (*.*)|*.*"
-			};
-			if (dlg.ShowDialog() == DialogResult.OK)
+			})
 			{
-				return dlg.FileName;
+				if (dlg.ShowDialog() == DialogResult.OK)
+				{
+					return dlg.FileName;
+				}
 			}
-			return "";
+			return TextBox_Path.Text;
 		}
 
 		private void Button_Cancel_Click(object sender, EventArgs e)

@@ -235,6 +235,17 @@ namespace BackImage.Tests
 			Assert.Equal(2, Field<string[]>(form, "ImgList").Length);
 
 			setting = OpenSetting();
+			// Cancelling 浏览 keeps the path, for a folder and, with rotation off, for a file.
+			using (var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true })
+			{
+				timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.DialogResult = DialogResult.Cancel);
+				foreach (var loop in new[] { true, false })
+				{
+					Field<CheckBox>(setting, "cbx_Loop").Checked = loop;
+					Call(Field<LinkLabel>(setting, "Label_Broswer"), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null));
+					Assert.Equal(folder + "/", Field<TextBox>(setting, "TextBox_Path").Text);
+				}
+			}
 			Field<Button>(setting, "Button_Cancel").PerformClick();
 			Assert.True(setting.IsDisposed);
 		}
