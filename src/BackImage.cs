@@ -220,7 +220,7 @@ namespace BackImage
 			var r = GetWindowLong(this.Handle, GWL_EXSTYLE);
 			// The whole extended style becomes layered plus transparent, so the window stays
 			// click-through even after topmost or opacity changes.
-			SetWindowLong(this.Handle, GWL_EXSTYLE, WS_EX_LAYERED | (uint)WS_EX_TRANSPARENT);
+			SetWindowLong(this.Handle, GWL_EXSTYLE, WS_EX_LAYERED | WS_EX_TRANSPARENT);
 
 			//读取设置 获取图片列表
 			if (reload && imgpath != "" && Directory.Exists(imgpath))
@@ -422,7 +422,7 @@ namespace BackImage
 			{
 				//任务栏水平放置在底部
 				taskBarWidth = Screen.PrimaryScreen.WorkingArea.Width;
-				taskBarHeight = Screen.PrimaryScreen.Bounds.Height - Screen.PrimaryScreen.WorkingArea.Height; ;
+				taskBarHeight = Screen.PrimaryScreen.Bounds.Height - Screen.PrimaryScreen.WorkingArea.Height;
 			}
 			else if ((Screen.PrimaryScreen.Bounds.Height == Screen.PrimaryScreen.WorkingArea.Height) && (Screen.PrimaryScreen.WorkingArea.X == 0))
 			{
