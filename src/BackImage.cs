@@ -384,7 +384,7 @@ namespace BackImage
 			System.Environment.Exit(0);
 		}
 
-		private void NotifyIcon1_MouseDoubleClick(object sender, MouseEventArgs e)
+		private void NotifyIcon_StatusBar_MouseDoubleClick(object sender, MouseEventArgs e)
 		{
 			if (e.Button != MouseButtons.Left)
 				return;
@@ -542,7 +542,7 @@ namespace BackImage
 			this.notifyIcon_StatusBar.Icon = (System.Drawing.Icon)resources.GetObject("notifyIcon_StatusBar.Icon");
 			this.notifyIcon_StatusBar.Text = "背景图";
 			this.notifyIcon_StatusBar.Visible = true;
-			this.notifyIcon_StatusBar.MouseDoubleClick += new MouseEventHandler(this.NotifyIcon1_MouseDoubleClick);
+			this.notifyIcon_StatusBar.MouseDoubleClick += new MouseEventHandler(this.NotifyIcon_StatusBar_MouseDoubleClick);
 			// 
 			// MenuStrip_StatusBar
 			// 

@@ -84,7 +84,7 @@ namespace BackImage
 
 		}
 
-		private void TrackBar1_Scroll(object sender, EventArgs e)
+		private void TrackBar_Speed_Scroll(object sender, EventArgs e)
 		{
 			int sp = TrackBar_Speed.Value;
 			label_Speed.Text = string.Format("更新频率 {0}ms", sp);
@@ -274,7 +274,7 @@ namespace BackImage
 			this.TrackBar_Speed.TickFrequency = 0;
 			this.TrackBar_Speed.TickStyle = TickStyle.None;
 			this.TrackBar_Speed.Value = 1000;
-			this.TrackBar_Speed.Scroll += new EventHandler(this.TrackBar1_Scroll);
+			this.TrackBar_Speed.Scroll += new EventHandler(this.TrackBar_Speed_Scroll);
 			// 
 			// label2
 			// 
