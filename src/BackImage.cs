@@ -263,7 +263,7 @@ namespace BackImage
 			var configPath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 			// A missing config file is written with defaults before ConfigurationManager reads it.
 			if (!File.Exists(configPath))
-				this.GeneraConfigAsync(configPath);
+				this.GenerateConfig(configPath);
 			
 			imgpath = ConfigurationManager.AppSettings["imgpath"];
 			if (imgpath == null || imgpath == "")
@@ -487,7 +487,7 @@ namespace BackImage
 		}
 
 		//生成默认的配置文件
-		private void GeneraConfigAsync(string name)
+		private void GenerateConfig(string name)
 		{
 			// The defaults here are 33% opacity, 1000 ms, Zoom and rotation on, while the
 			// empty-key branches in ReadConfig use 30 and Stretch.
