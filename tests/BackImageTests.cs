@@ -15,7 +15,7 @@ using Xunit;
 namespace BackImage.Tests
 {
 	/// <summary>
-	/// One test a job of shared/JOBS.md, through the program's own code. Needs the Windows API
+	/// One test a job, through the program's own code. Needs the Windows API
 	/// stand-ins of stubs/ (LD_LIBRARY_PATH, MONO_CONFIG) and an X display of 1280x1024.
 	/// </summary>
 	public class BackImageTests : IDisposable
